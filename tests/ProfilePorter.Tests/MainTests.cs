@@ -69,7 +69,7 @@ public sealed class MainTests : IDisposable
         Install("[{\"key\":\"a\",\"browser\":\"Chrome\",\"name\":\"Personal\"},{\"key\":\"b\",\"browser\":\"Firefox\",\"name\":\"Work\"}]");
         var plugin = Launcher.Load(new LauncherAPI(Theme.Dark));
 
-        var results = Query(plugin, "work", r => r.Count == 2);
+        var results = Query(plugin, "work", r => r[^1].Title == "Work");
 
         Assert.Equal(["Search Profile Porter for “work”", "Work"], results.Select(r => r.Title));
         Assert.Empty(Launcher.Menu(plugin, results[0]));
@@ -97,10 +97,11 @@ public sealed class MainTests : IDisposable
         Install("{}");
         var plugin = Launcher.Load(new LauncherAPI(Theme.Dark));
 
-        var results = Query(plugin, "work", r => r.Count == 2);
+        var error = Assert.ThrowsAny<InvalidOperationException>(() => JsonDocument.Parse("{}").RootElement.EnumerateArray());
+
+        var results = Query(plugin, "work", r => r[^1].SubTitle == error.Message);
 
         Assert.Equal("Couldn't list your profiles", results[1].Title);
-        var error = Assert.ThrowsAny<InvalidOperationException>(() => JsonDocument.Parse("{}").RootElement.EnumerateArray());
         Assert.Equal(error.Message, results[1].SubTitle);
     }
 
