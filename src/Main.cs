@@ -8,7 +8,7 @@ using Wox.Plugin.Logger;
 namespace ProfilePorter.PowerToys;
 
 /// <summary>
-/// Profile Porter in the Command Palette: open a link in the right browser profile, open a
+/// Profile Porter in PowerToys Run: open a link in the right browser profile, open a
 /// profile's window, or search your sites and pages. Presentation only – the Profile Porter app
 /// does the opening.
 /// </summary>
@@ -146,7 +146,7 @@ public class Main : IPlugin, IContextMenu, IDisposable
     }
 
     /// <summary>
-    /// The profiles, read in the background, so the palette never waits on them. Once is
+    /// The profiles, read in the background, so the launcher never waits on them. Once is
     /// enough for a while.
     /// </summary>
     private void Refresh()

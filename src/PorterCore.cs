@@ -28,8 +28,8 @@ public sealed class PorterItem
 }
 
 /// <summary>
-/// What the Command Palette shows, as a function of what was typed and which profiles there
-/// are, kept apart from the palette so it is testable. Opening a link is the app's job, so
+/// What PowerToys Run shows, as a function of what was typed and which profiles there
+/// are, kept apart from the launcher so it is testable. Opening a link is the app's job, so
 /// this carries the link to open rather than doing the opening.
 /// </summary>
 public static class Porter
@@ -158,7 +158,7 @@ public static class Porter
                 });
         }
 
-        // Palette orders results by score, so the score keeps the order they came in.
+        // PowerToys Run orders results by score, so the score keeps the order they came in.
         for (var i = 0; i < items.Count; i++)
             items[i].Score = 1000 - i;
         return items;
